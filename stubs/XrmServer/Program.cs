@@ -44,6 +44,7 @@ namespace XrmServer
                 ServiceHost host = new ServiceHost(service);
                 BasicHttpBinding binding = new BasicHttpBinding(security);
                 binding.MaxReceivedMessageSize = int.MaxValue;
+                binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
                 host.AddServiceEndpoint(contract, binding, security == BasicHttpSecurityMode.None
                     ? string.Format("http://localhost:{0}/{1}", port, path)
                     : string.Format("https://localhost:{0}/{1}", port + 1, path));
