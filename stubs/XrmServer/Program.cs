@@ -39,6 +39,7 @@ namespace XrmServer
 
         static void Open(object service, Type contract, string path, int port)
         {
+            // One host for each port: a Mono host with endpoints on two ports listens on the first only.
             foreach (BasicHttpSecurityMode security in new[] { BasicHttpSecurityMode.None, BasicHttpSecurityMode.Transport })
             {
                 ServiceHost host = new ServiceHost(service);
