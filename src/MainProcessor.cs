@@ -132,9 +132,14 @@ namespace FetchXmlToSql
         internal void ConnectToSelectedOrg(string selectedOrgNumber)
         {
 
-            // Non-numeric input throws FormatException, and a number outside 1..Count throws
-            // ArgumentOutOfRangeException. For example, "2" selects Organizations[1].
-            int intNumber = int.Parse(selectedOrgNumber);
+            // Non-numeric input or a number outside 1..Count is asked for again; the end of input
+            // throws. For example, "2" selects Organizations[1].
+            int intNumber;
+            while (!int.TryParse(selectedOrgNumber, out intNumber) || intNumber < 1 || intNumber > this.xrm.Organizations.Count)
+            {
+                Console.Write("Please enter a number from the list: ");
+                selectedOrgNumber = Console.ReadLine() ?? throw new System.IO.EndOfStreamException();
+            }
 
             this.selectedOrg = this.xrm.Organizations[intNumber - 1];
 

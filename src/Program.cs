@@ -86,16 +86,17 @@ namespace FetchXmlToSql
             if (choice.Equals("1"))
             {
                 System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
-                // The dialog result is not checked. If it is cancelled, FileName is empty and
-                // File.ReadAllText throws.
-                openFileDialog.ShowDialog();
-                string fileName = openFileDialog.FileName;
+                // A cancelled dialog reads no file and goes straight to the continue prompt.
+                if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    string fileName = openFileDialog.FileName;
 
-                string fetchString = File.ReadAllText(fileName);
-                sqlOutput = mainProcessor.GetSqlForFetchXml(fetchString);
+                    string fetchString = File.ReadAllText(fileName);
+                    sqlOutput = mainProcessor.GetSqlForFetchXml(fetchString);
 
-                Console.WriteLine(Environment.NewLine);
-                SaveToFile(sqlOutput);
+                    Console.WriteLine(Environment.NewLine);
+                    SaveToFile(sqlOutput);
+                }
             }
             else if (choice.Equals("2"))
             {
@@ -116,12 +117,20 @@ namespace FetchXmlToSql
                 Console.Write("Select view number to display: ");
 
                 string viewChoice = Console.ReadLine();
+                int viewNumber;
 
                 // The choice is 1-based to match the printed list. A non-number or an out-of-range
-                // value throws, and that ends the program, since nothing catches it.
-                sqlOutput = mainProcessor.GetSqlForSavedView(savedViewList[int.Parse(viewChoice) - 1]);
-                Console.WriteLine(Environment.NewLine);
-                SaveToFile(sqlOutput);
+                // value saves nothing and goes on to the continue prompt.
+                if (int.TryParse(viewChoice, out viewNumber) && viewNumber >= 1 && viewNumber <= savedViewList.Count)
+                {
+                    sqlOutput = mainProcessor.GetSqlForSavedView(savedViewList[viewNumber - 1]);
+                    Console.WriteLine(Environment.NewLine);
+                    SaveToFile(sqlOutput);
+                }
+                else
+                {
+                    Console.WriteLine("There is no view with that number.");
+                }
             }
             else if (choice.Equals("3"))
             {
@@ -140,10 +149,18 @@ namespace FetchXmlToSql
                 Console.Write("Select view number to display: ");
 
                 string viewChoice = Console.ReadLine();
+                int viewNumber;
 
-                sqlOutput = mainProcessor.GetSqlForPersonalView(userQueryList[int.Parse(viewChoice) - 1]);
-                Console.WriteLine(Environment.NewLine);
-                SaveToFile(sqlOutput);
+                if (int.TryParse(viewChoice, out viewNumber) && viewNumber >= 1 && viewNumber <= userQueryList.Count)
+                {
+                    sqlOutput = mainProcessor.GetSqlForPersonalView(userQueryList[viewNumber - 1]);
+                    Console.WriteLine(Environment.NewLine);
+                    SaveToFile(sqlOutput);
+                }
+                else
+                {
+                    Console.WriteLine("There is no view with that number.");
+                }
             }
             Console.Write("Press <1> to continue, <2> to exit: ");
             string next = Console.ReadLine();
@@ -165,12 +182,13 @@ namespace FetchXmlToSql
         {
             // Output is written next to the executable, not to the current directory.
             string currentExecutableFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            // For example, the 5th of March at 14:07:09 gives SqlOutput_5_3_<year>_7_9.txt. No
-            // digits are padded, and the hour is not part of the name.
-            string sqlFileName = string.Format("SqlOutput_{0}_{1}_{2}_{3}_{4}.txt",
+            // For example, the 5th of March at 14:07:09 gives SqlOutput_5_3_<year>_14_7_9.txt. No
+            // digits are padded.
+            string sqlFileName = string.Format("SqlOutput_{0}_{1}_{2}_{3}_{4}_{5}.txt",
                     DateTime.Now.Day,
                     DateTime.Now.Month,
                     DateTime.Now.Year,
+                    DateTime.Now.Hour,
                     DateTime.Now.Minute,
                     DateTime.Now.Second);
 

@@ -82,14 +82,15 @@ namespace FetchXmlToSql.Tests
         [Fact]
         public void SignsInListsOrganizationsAndTurnsAPickedSharedViewIntoSql()
         {
-            // The password is typed with one wrong key and a Backspace.
-            string output = Run("1\rlocalhost:5555\rhttp\ralice\ralice-passx\x7f\r2\r2\raccount\r1\r2\r", 0);
+            // The password is typed with one wrong key and a Backspace, and the first view number is not a number.
+            string output = Run("1\rlocalhost:5555\rhttp\ralice\ralice-passx\x7f\r2\r2\raccount\rx\r1\r2\raccount\r1\r2\r", 0);
 
             Assert.Contains("<1> Contoso Ltd", output);
             Assert.Contains("<2> Fabrikam Inc", output);
             Assert.Contains("1 Accounts by City", output);
             Assert.Contains("2 All Accounts", output);
             Assert.DoesNotContain("Active Accounts", output);
+            Assert.Contains("There is no view with that number.", output);
             Assert.Equal("DECLARE @p0 nvarchar(4000) = N'1000000';\n"
                 + "SELECT account.name, account.address1_city, pc.fullname FROM account"
                 + " LEFT OUTER JOIN contact AS pc ON pc.contactid = account.primarycontactid"
@@ -99,13 +100,14 @@ namespace FetchXmlToSql.Tests
         [Fact]
         public void ListsOnlyTheUsersPersonalViewsThenContinuesAndExits()
         {
-            // After the personal view: continue, a choice that is not 1, 2 or 3, then exit.
-            string output = Run(string.Format(SignInToFabrikam, "bob") + "3\raccount\r1\r1\r7\r2\r", 0);
+            // A view number past the list, continue, the personal view, continue, a choice that is not 1, 2 or 3, then exit.
+            string output = Run(string.Format(SignInToFabrikam, "bob") + "3\raccount\r2\r1\r3\raccount\r1\r1\r7\r2\r", 0);
 
             Assert.Contains("1 Bob's Accounts", output);
             Assert.DoesNotContain("Alice's", output);
             Assert.Equal("DECLARE @p0 nvarchar(4000) = N'bob';\nSELECT account.name FROM account WHERE (account.ownerid = @p0);", SavedSql(output));
-            Assert.Equal(2, Regex.Matches(output, "Press <1> to continue").Count);
+            Assert.Contains("There is no view with that number.", output);
+            Assert.Equal(3, Regex.Matches(output, "Press <1> to continue").Count);
         }
 
         [Fact]
@@ -127,6 +129,14 @@ namespace FetchXmlToSql.Tests
                 + "<filter type='or'><condition attribute='statecode' operator='eq' value='0' /><condition attribute='lastname' operator='null' /></filter>"
                 + "<order attribute='fullname' descending='true' /></entity></fetch>");
 
+            // A cancelled dialog saves nothing and goes on to the continue prompt.
+            string cancelled = Run(string.Format(SignInToFabrikam, "alice") + "1\r2\r", 0, () =>
+            {
+                Xdotool("search --sync --name Open");
+                Xdotool("key Escape");
+            });
+            Assert.DoesNotContain("SQL saved", cancelled);
+
             string output = Run(string.Format(SignInToFabrikam, "alice") + "1\r2\r", 0, () =>
             {
                 Xdotool("search --sync --name Open");
@@ -142,9 +152,11 @@ namespace FetchXmlToSql.Tests
         [Fact]
         public void SignsInToIfdOverHttpsWithAnEmptyHomeRealm()
         {
-            string output = Run("2\rlocalhost:5556\r\ralice\ralice-pass\r2\r2\raccount\r2\r2\r", 0);
+            // The first organization number is past the list, so it is asked for again.
+            string output = Run("2\rlocalhost:5556\r\ralice\ralice-pass\r3\r2\r2\raccount\r2\r2\r", 0);
 
             Assert.Contains("<2> Fabrikam Inc", output);
+            Assert.Contains("Please enter a number from the list: ", output);
             Assert.Contains("2 All Accounts", output);
         }
     }
