@@ -132,14 +132,14 @@ namespace FetchXmlToSql.Tests
             // A cancelled dialog saves nothing and goes on to the continue prompt.
             string cancelled = Run(string.Format(SignInToFabrikam, "alice") + "1\r2\r", 0, () =>
             {
-                Xdotool("search --sync --name Open");
+                Xdotool("search --sync --onlyvisible --name Open");
                 Xdotool("key Escape");
             });
             Assert.DoesNotContain("SQL saved", cancelled);
 
             string output = Run(string.Format(SignInToFabrikam, "alice") + "1\r2\r", 0, () =>
             {
-                Xdotool("search --sync --name Open");
+                Xdotool("search --sync --onlyvisible --name Open");
                 Xdotool("type " + fetchFile);
                 Xdotool("key Return");
             });
