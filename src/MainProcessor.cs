@@ -134,14 +134,14 @@ namespace FetchXmlToSql
 
             // Non-numeric input or a number outside 1..Count is asked for again; the end of input
             // throws. For example, "2" selects Organizations[1].
-            int intNumber;
-            while (!int.TryParse(selectedOrgNumber, out intNumber) || intNumber < 1 || intNumber > this.xrm.Organizations.Count)
+            int orgNumber;
+            while (!int.TryParse(selectedOrgNumber, out orgNumber) || orgNumber < 1 || orgNumber > this.xrm.Organizations.Count)
             {
                 Console.Write("Please enter a number from the list: ");
                 selectedOrgNumber = Console.ReadLine() ?? throw new System.IO.EndOfStreamException();
             }
 
-            this.selectedOrg = this.xrm.Organizations[intNumber - 1];
+            this.selectedOrg = this.xrm.Organizations[orgNumber - 1];
 
             this.selectedOrg.SetOrgProxy(this.userName, this.password, this.homeRealm);
         }
