@@ -69,12 +69,12 @@ namespace FetchXmlToSql
 
                 mainProcessor.ConnectToSelectedOrg(selectedOrg);
 
-                // Everything after connecting runs inside ThrowChoices, which keeps looping until
+                // Everything after connecting runs inside ShowChoices, which keeps looping until
                 // the user exits.
-                ThrowChoices(mainProcessor);
+                ShowChoices(mainProcessor);
         }
 
-        private static void ThrowChoices(MainProcessor mainProcessor)
+        private static void ShowChoices(MainProcessor mainProcessor)
         {
             Console.Clear();
             Console.Write("Press <1> for FetchXml Input, <2> for Saved Views, <3> for Personal Views: ");
@@ -168,11 +168,11 @@ namespace FetchXmlToSql
             {
                 // Each "continue" adds a recursive call, so the stack grows by one frame for every
                 // round in a session.
-                ThrowChoices(mainProcessor);
+                ShowChoices(mainProcessor);
             }
             else
             {
-                // Exit ends the process directly, without unwinding the recursive ThrowChoices
+                // Exit ends the process directly, without unwinding the recursive ShowChoices
                 // calls.
                 Environment.Exit(0);
             }
